@@ -113,7 +113,7 @@ static class Net
 
     public static Dictionary<string, object> Latest()
     {
-        return GetJson("https://studio.avs.example/api/v1/app/latest?version="
-            + Uri.EscapeDataString("1.0.0"));
+        return GetJson((Environment.GetEnvironmentVariable("AVS_SERVER") ?? BuildInfo.Server) + "/api/v1/app/latest?version="
+            + Uri.EscapeDataString(BuildInfo.Version));
     }
 }

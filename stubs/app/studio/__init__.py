@@ -1,0 +1,1 @@
+"""Stand-in for the studio web app's package: see server.py."""
