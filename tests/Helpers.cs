@@ -136,7 +136,7 @@ public abstract class Helpers : IDisposable
     {
         for (var until = DateTime.Now.AddSeconds(seconds); ; Thread.Sleep(200))
         {
-            try { if (done()) return; } catch (WebException) { }
+            try { if (done()) return; } catch { }
             if (DateTime.Now > until) throw new TimeoutException();
         }
     }
