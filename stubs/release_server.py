@@ -40,7 +40,7 @@ class Release(http.server.BaseHTTPRequestHandler):
             asked = parse_qs(url.query).get("version", [""])[0]
             self.answer("application/json", json.dumps({
                 "version": args.version, "update_available": asked != args.version, "required": args.required,
-                "files": {part: {"name": os.path.basename(path), "sha256": sha256(path),
+                "files": {part: {"name": os.path.basename(path), "sha256": sums[part],
                                  "url": address + "/files/" + quote(os.path.basename(path))}
                           for part, path in files.items()}}).encode())
         elif url.path.startswith("/files/") and unquote(url.path[7:]) in served:
@@ -69,6 +69,7 @@ files = {"runtime": zipped(os.path.join(here, "runtime"), os.path.join(work, "ru
          "app": zipped(os.path.join(here, "app"), os.path.join(work, "app.zip")),
          "setup": shutil.copy(args.setup, work)}
 served = {os.path.basename(path): path for path in files.values()}
+sums = {part: sha256(path) for part, path in files.items()}
 server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), Release)
 address = "http://127.0.0.1:%d" % server.server_address[1]
 print(address, flush=True)
