@@ -181,6 +181,12 @@ static class Setup
         }
         if (Array.IndexOf(args, "/wipe") >= 0)
             try { Directory.Delete(Path.GetDirectoryName(Paths.DataDir), true); } catch { }
+        if (Directory.Exists(Paths.InstallDir))
+        {
+            MessageBox.Show("AI Video Studio could not be removed completely: some of its files are still in use.\n\n" +
+                "Close them, then delete " + Paths.InstallDir + ".", Paths.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return 1;
+        }
         MessageBox.Show("AI Video Studio was removed.", Paths.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
         return 0;
     }

@@ -112,17 +112,27 @@ public abstract class Helpers : IDisposable
             timer.Tick += delegate
             {
                 if (said != null || DateTime.Now > until) { button = go.Text; timer.Stop(); form.Close(); return; }
-                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
-                {
-                    said = (string)Field(box, "msgbox_text");
-                    box.Close();
-                }
+                said = CloseMessageBox() ?? said;
             };
             if (!update) form.Shown += delegate { go.PerformClick(); };
             timer.Start();
             Application.Run(form);
         });
         return new[] { said, button };
+    }
+
+    /// <summary>
+    /// Closes the message box on show, if any, and returns its text.
+    /// </summary>
+    public static string CloseMessageBox()
+    {
+        string said = null;
+        foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+        {
+            said = (string)Field(box, "msgbox_text");
+            box.Close();
+        }
+        return said;
     }
 
     public static Dictionary<string, object> Part(string name) { return Net.D(Net.D(Net.Latest(), "files"), name); }

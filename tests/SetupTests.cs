@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32;
 using Xunit;
@@ -99,5 +100,31 @@ public class SetupTests : Helpers
             Assert.True(File.Exists(Path.Combine(Paths.VideosDir, "video.mp4")));
         }
         finally { exe.Kill(); }
+    }
+
+    [Fact]
+    public void UninstallSaysSoWhenAFileCannotBeRemoved()
+    {
+        // Linux deletes a file that is open, so an immutable file stands in for one that another program keeps locked.
+        string locked = Path.Combine(Paths.App, "locked");
+        Directory.CreateDirectory(Paths.App);
+        File.WriteAllText(locked, "");
+        Process.Start("chattr", "+i \"" + locked + "\"").WaitForExit();
+        try
+        {
+            string said = null;
+            int code = 0;
+            OnUi(delegate
+            {
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += delegate { said = CloseMessageBox() ?? said; };
+                timer.Start();
+                code = Setup.Uninstall(new[] { "/uninstall", "/from-temp" });
+                timer.Stop();
+            });
+            Assert.Contains("could not be removed completely", said);
+            Assert.Equal(1, code);
+        }
+        finally { Process.Start("chattr", "-i \"" + locked + "\"").WaitForExit(); }
     }
 }
