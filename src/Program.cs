@@ -17,12 +17,12 @@ static class Program
         // Counts as installed only when both the runtime and the app folder exist. A partial
         // install goes through setup again.
         bool installed = File.Exists(Paths.Python) && Directory.Exists(Paths.App);
-        bool running = string.Equals(Path.GetFullPath(Application.ExecutablePath),
+        bool fromInstallDir = string.Equals(Path.GetFullPath(Application.ExecutablePath),
             Path.GetFullPath(Paths.InstalledExe), StringComparison.OrdinalIgnoreCase);
 
         try
         {
-            // Checked before the installed and running tests so the registry UninstallString works
+            // Checked before the installed and install-folder tests so the registry UninstallString works
             // when run from the installed exe.
             if (cmd == "/uninstall") return Setup.Uninstall(args);
             if (cmd == "/update")
@@ -32,7 +32,7 @@ static class Program
             }
             // The same exe is both setup and launcher. Run from the install folder, it starts the
             // app unless /install forces setup.
-            if (installed && running && cmd != "/install") return Launcher.Run();
+            if (installed && fromInstallDir && cmd != "/install") return Launcher.Run();
 
             if (installed && cmd != "/install")
             {
