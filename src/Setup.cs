@@ -106,8 +106,8 @@ static class Setup
     static void Shortcut(string lnk, string target)
     {
         var t = Type.GetTypeFromProgID("WScript.Shell");
-        object o = Activator.CreateInstance(t);
-        object link = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, o, new object[] { lnk });
+        object shell = Activator.CreateInstance(t);
+        object link = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
         Type lt = link.GetType();
         lt.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { target });
         lt.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { Paths.InstallDir });
