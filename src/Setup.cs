@@ -151,8 +151,8 @@ static class Setup
         string self = Application.ExecutablePath;
         // Runs twice. The first pass asks, copies itself to temp and relaunches with /from-temp.
         // The second pass does the removal.
-        bool wipe = Array.IndexOf(args, "/from-temp") >= 0;
-        if (!wipe)
+        bool fromTemp = Array.IndexOf(args, "/from-temp") >= 0;
+        if (!fromTemp)
         {
             // Start a temp copy so the real exe can be deleted.
             if (MessageBox.Show("Remove AI Video Studio from this computer?\n\nYour finished videos in " +

@@ -155,8 +155,8 @@ class SetupForm : Form
         if (f == null) throw new Exception("The release has no " + what + " file.");
         string sha = Net.S(f, "sha256");
 
-        string have = Path.Combine(dest, ".sha256");
-        if (File.Exists(have) && File.ReadAllText(have).Trim() == sha) { Ui(() => bar.Value = p1); return; }
+        string marker = Path.Combine(dest, ".sha256");
+        if (File.Exists(marker) && File.ReadAllText(marker).Trim() == sha) { Ui(() => bar.Value = p1); return; }
 
         string tmp = Path.Combine(Path.GetTempPath(), "avs-" + Net.S(f, "name"));
         Say("Downloading " + what + "...");
