@@ -22,7 +22,7 @@ static class Net
     public static Dictionary<string, object> GetJson(string url)
     {
         var req = (HttpWebRequest)WebRequest.Create(url);
-        req.UserAgent = "AIVideoStudio/1.0.0";
+        req.UserAgent = "AIVideoStudio/" + BuildInfo.Version;
         req.Accept = "application/json";
         req.Timeout = 30000;
         try
@@ -43,12 +43,12 @@ static class Net
     public static string Download(string url, string file, Action<long, long> progress)
     {
         var req = (HttpWebRequest)WebRequest.Create(url);
-        req.UserAgent = "AIVideoStudio/1.0.0";
+        req.UserAgent = "AIVideoStudio/" + BuildInfo.Version;
         req.Timeout = 60000;
         req.ReadWriteTimeout = 120000;
         using (var resp = req.GetResponse())
         using (var stream = resp.GetResponseStream())
-        using (var file2 = File.Create(file))
+        using (var output = File.Create(file))
         using (var sha = SHA256.Create())
         {
             long total = resp.ContentLength, done = 0, lastTick = 0;
@@ -56,7 +56,7 @@ static class Net
             int n;
             while ((n = stream.Read(buf, 0, buf.Length)) > 0)
             {
-                file2.Write(buf, 0, n);
+                output.Write(buf, 0, n);
                 sha.TransformBlock(buf, 0, n, null, 0);
                 done += n;
                 // Reports at most about once per MiB, plus one final call after the loop. A
