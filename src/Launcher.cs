@@ -71,13 +71,13 @@ static class Launcher {
   static int FreePort(int preferred) {
     foreach (int p in new int[] { preferred, 0 }) {
       try {
-        var loop = new System.Net.Sockets.TcpListener(IPAddress.Loopback, p);
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, p);
         // The listener is stopped before returning so the server can bind the same port.
-        loop.Start(); var port = ((System.Net.IPEndPoint)loop.LocalEndpoint).Port; loop.Stop();
+        listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
         return port;
       } catch (System.Net.Sockets.SocketException) {}
     }
-    throw new System.Exception("No free network port on this computer.");
+    throw new Exception("No free network port on this computer.");
   }
 
   /// <summary>
@@ -86,11 +86,11 @@ static class Launcher {
   static void Post(Action a) { try { if (ui != null && ui.IsHandleCreated) ui.BeginInvoke(a); } catch {} }
 
   static void StartServer() {
-    string log2 = Path.Combine(Paths.LogDir, "studio-" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+    string logFile = Path.Combine(Paths.LogDir, "studio-" + DateTime.Now.ToString("yyyyMMdd") + ".log");
     // StartServer also runs when a dead server is restarted, so the previous writer is closed
     // first. The log file is named by the date of each start.
     if (log != null) { try { log.Close(); } catch {} }
-    log = new StreamWriter(log2, true, Encoding.UTF8); log.AutoFlush = true;
+    log = new StreamWriter(logFile, true, Encoding.UTF8); log.AutoFlush = true;
     log.WriteLine("---- " + DateTime.Now + " starting v" + BuildInfo.Version + " on port " + port);
     var psi = new ProcessStartInfo();
     psi.FileName = Paths.Python;
@@ -129,7 +129,7 @@ static class Launcher {
       Application.DoEvents();
       if (server.HasExited) return false;
       try {
-        var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + "/api/settings");
+        var req = WebRequest.Create("http://127.0.0.1:" + port + "/api/settings");
         req.Timeout = 2000; req.Proxy = null;
         using (req.GetResponse()) return true;
       } catch { Thread.Sleep(400); }
@@ -226,15 +226,14 @@ static class Launcher {
       updateVersion = Net.S(latest, "version");
       object req;
       bool required = latest.TryGetValue("required", out req) && req is bool && (bool)req;
-      Action show = delegate {
+      Post(delegate {
         updateItem.Text = "Install update " + updateVersion;
         updateItem.Visible = true;
         tray.ShowBalloonTip(8000, "AI Video Studio",
           "Version " + updateVersion + " is ready" + (required ? " - it is needed to keep making videos" : "") +
           ". Right-click this icon and choose Install update.",
           required ? ToolTipIcon.Warning : ToolTipIcon.Info);
-      };
-      Post(show);
+      });
     } catch (Exception e) {
       // The message is copied before the delegate that runs later on the UI thread.
       string msg = e.Message;
